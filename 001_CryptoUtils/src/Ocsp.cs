@@ -4,6 +4,7 @@ namespace CryptoUtils
 
     using System;
     using System.Collections;
+    using System.Collections.Generic;
     using System.IO;
     using System.Net;
     using Org.BouncyCastle.Asn1;
@@ -45,8 +46,8 @@ namespace CryptoUtils
             gen.AddRequest(id);
 
             BigInteger nonce = BigInteger.ValueOf(DateTime.Now.Ticks/10000);
-            var oids = new ArrayList();
-            var values = new ArrayList();
+            var oids = new List<DerObjectIdentifier>();
+            var values = new List<X509Extension>();
             oids.Add(OcspObjectIdentifiers.PkixOcspNonce);
             values.Add(new X509Extension(false, new DerOctetString(nonce.ToByteArray())));
             gen.SetRequestExtensions(new X509Extensions(oids, values));
@@ -91,8 +92,8 @@ namespace CryptoUtils
                 gen.AddRequest(id);
                 BigInteger nonce = BigInteger.ValueOf(DateTime.Now.Ticks / 10000);
                 OcspReqGenerator g = gen;
-                ArrayList oids = new ArrayList { OcspObjectIdentifiers.PkixOcspNonce };
-                ArrayList values = new ArrayList();
+                var oids = new List<DerObjectIdentifier> { OcspObjectIdentifiers.PkixOcspNonce };
+                var values = new List<X509Extension>();
                 values.Add(new X509Extension(false, new DerOctetString(nonce.ToByteArray())));
                 g.SetRequestExtensions(new X509Extensions(oids, values));
                 byte[] ocsp = gen.Generate().GetEncoded();
@@ -109,20 +110,20 @@ namespace CryptoUtils
                 
                 string json = null;
 
-                if (OcspRespGenerator.Successful == ocspResponse.Status)
+                if (OcspRespStatus.Successful == ocspResponse.Status)
                 {
                     json = "Successful";
 
                 }
-                else if (OcspRespGenerator.InternalError == ocspResponse.Status)
+                else if (OcspRespStatus.InternalError == ocspResponse.Status)
                     json = "InternalError";
-                else if (OcspRespGenerator.MalformedRequest == ocspResponse.Status)
+                else if (OcspRespStatus.MalformedRequest == ocspResponse.Status)
                     json = "MalformedRequest";
-                else if (OcspRespGenerator.SigRequired == ocspResponse.Status)
+                else if (OcspRespStatus.SigRequired == ocspResponse.Status)
                     json = "SignatureRequired";
-                else if (OcspRespGenerator.TryLater == ocspResponse.Status)
+                else if (OcspRespStatus.TryLater == ocspResponse.Status)
                     json = "TryLater";
-                else if (OcspRespGenerator.Unauthorized == ocspResponse.Status)
+                else if (OcspRespStatus.Unauthorized == ocspResponse.Status)
                     json = "Unauthorized";
 
                 return json;

@@ -16,14 +16,14 @@ namespace CryptoUtils
         {
             try
             {
-                var key_param = PrivateKeyFactory.DecryptKey(Org.BouncyCastle.Utilities.Strings.ToByteArray(password),
+                var key_param = PrivateKeyFactory.DecryptKey(password.ToCharArray(),
                     llave);
                 var _keypair = new AsymmetricKeyEntry(key_param);
 
                 var cert = new X509CertificateParser().ReadCertificate(cer);
                 var caCert = new X509CertificateParser().ReadCertificate(certificadoEmisor);
 
-                var store = new Pkcs12Store();
+                var store = new Pkcs12StoreBuilder().Build();
                 var chain = new X509CertificateEntry[CertificatesIntro];
                 chain[0] = new X509CertificateEntry(cert);
                 if (CertificatesIntro > 1)

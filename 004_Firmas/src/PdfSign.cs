@@ -27,7 +27,8 @@ namespace Firmas
 
             Pkcs12Store pk12 = null;
             string alias = null;
-            pk12 = new Pkcs12Store(inPfx, password.ToCharArray());
+            pk12 = new Pkcs12StoreBuilder().Build();
+            pk12.Load(inPfx, password.ToCharArray());
             foreach (string aliasTmp in pk12.Aliases)
             {
                 if (pk12.IsKeyEntry(aliasTmp) && pk12.GetKey(aliasTmp).Key.IsPrivate)
@@ -75,7 +76,8 @@ namespace Firmas
 
                 Pkcs12Store pk12 = null;
                 string alias = null;
-                pk12 = new Pkcs12Store(inPfx, password.ToCharArray());
+                pk12 = new Pkcs12StoreBuilder().Build();
+                pk12.Load(inPfx, password.ToCharArray());
                 foreach (string aliasTmp in pk12.Aliases)
                 {
                     if (pk12.IsKeyEntry(aliasTmp) && pk12.GetKey(aliasTmp).Key.IsPrivate)
@@ -98,10 +100,10 @@ namespace Firmas
                     PdfReader reader = new PdfReader(inp);
                     PdfStamper stp = PdfStamper.CreateSignature(reader, bais, '\0', null, true);
                     PdfSignatureAppearance sap = stp.SignatureAppearance;
-                    sap.SetCrypto(null, chain, null, PdfSignatureAppearance.WINCER_SIGNED);
+                    sap.SetCrypto(null, chain, null, PdfSignatureAppearance.WincerSigned);
 
                     sap.SignDate = horaFirma;
-                    PdfSignature dic = new PdfSignature(PdfName.ADOBE_PPKLITE, PdfName.ADBE_PKCS7_DETACHED);
+                    PdfSignature dic = new PdfSignature(PdfName.AdobePpklite, PdfName.AdbePkcs7Detached);
                     if (esMultiple)
                     {
                         sap.Reason = "E - register";
@@ -117,8 +119,8 @@ namespace Firmas
                     // digits per signature byte plus the angle brackets, so 15000 bytes of CMS
                     // need 30002 bytes in the file.
                     int contentEstimated = 15000;
-                    Hashtable exc = new Hashtable();
-                    exc.Add(PdfName.CONTENTS, contentEstimated * 2 + 2);
+                    var exc = new System.util.NullValueDictionary<PdfName, int>();
+                    exc.Add(PdfName.Contents, contentEstimated * 2 + 2);
                     // PreClose writes the file with the placeholder and fixes the byte ranges; the
                     // digest below must be taken after this and before Close, or it will not match
                     // what is saved.
@@ -147,7 +149,7 @@ namespace Firmas
 
 
 
-                    ITSAClient tsc = new TSAClientBouncyCastle(urlTsa);
+                    ITsaClient tsc = new TsaClientBouncyCastle(urlTsa);
                     // An OCSP request needs the issuer, so it is made only when the chain holds at
                     // least the signer and its issuer, and only when the caller has not passed a
                     // response already.
@@ -169,18 +171,18 @@ namespace Firmas
 
                     // The key comes from the PKCS#12 entry, so this path signs in process with
                     // BouncyCastle; the fallback path signs through the Windows CMS API instead.
-                    PdfPKCS7 sgn = new PdfPKCS7(foo, chain, null, "SHA256", false);
+                    PdfPkcs7 sgn = new PdfPkcs7(foo, chain, null, "SHA256", false);
 
 
                     // The authenticated attributes bind the document hash, signing time and OCSP
                     // response; they are fed to Update so the signature covers them, and
                     // GetEncodedPKCS7 must get the same hash, time and response.
-                    byte[] authenticatedAttributeBytes = sgn.GetAuthenticatedAttributeBytes(hash, timeStamp, respOcspSign);
+                    byte[] authenticatedAttributeBytes = PdfPkcs7.GetAuthenticatedAttributeBytes(hash, timeStamp, respOcspSign);
                     sgn.Update(authenticatedAttributeBytes, 0, authenticatedAttributeBytes.Length);
 
                     // The TSA client is called while encoding, so a network or TSA failure throws
                     // here and sends control to the catch below.
-                    byte[] encodedSig = sgn.GetEncodedPKCS7(hash, timeStamp, tsc, respOcspSign);
+                    byte[] encodedSig = sgn.GetEncodedPkcs7(hash, timeStamp, tsc, respOcspSign);
 
 
                     // A signature longer than the reserved space cannot be written without moving
@@ -195,7 +197,7 @@ namespace Firmas
 
                     PdfDictionary dic2 = new PdfDictionary();
 
-                    dic2.Put(PdfName.CONTENTS,
+                    dic2.Put(PdfName.Contents,
                         new PdfString(paddedSig).SetHexWriting(true));
 
 
@@ -235,7 +237,7 @@ namespace Firmas
             // Keeps temp open after Close so the signed bytes can be returned to the caller.
             stamp.Writer.CloseStream = false;
             PdfSignatureAppearance sap = stamp.SignatureAppearance;
-            sap.SetCrypto(null, chain, null, PdfSignatureAppearance.WINCER_SIGNED);
+            sap.SetCrypto(null, chain, null, PdfSignatureAppearance.WincerSigned);
             // custom content:
             sap.Acro6Layers = true;
             sap.Render = PdfSignatureAppearance.SignatureRender.NameAndDescription;
@@ -250,7 +252,7 @@ namespace Firmas
             }
             sap.Reason = horaFirmas;
             sap.SignDate = horaOcsp;
-            PdfSignature dic = new PdfSignature(PdfName.ADOBE_PPKLITE, PdfName.ADBE_PKCS7_DETACHED);
+            PdfSignature dic = new PdfSignature(PdfName.AdobePpklite, PdfName.AdbePkcs7Detached);
             dic.Date = new PdfDate(sap.SignDate);
             if (sap.Reason != null)
                 dic.Reason = sap.Reason;
@@ -261,8 +263,8 @@ namespace Firmas
             // Only 4000 bytes are reserved here, so 8002 placeholder bytes; a CMS larger than 4000
             // makes Array.Copy throw, because there is no size check on this path.
             int contentEstimated = 4000;
-            Hashtable exc = new Hashtable();
-            exc[PdfName.CONTENTS] = contentEstimated * 2 + 2;
+            var exc = new System.util.NullValueDictionary<PdfName, int>();
+            exc[PdfName.Contents] = contentEstimated * 2 + 2;
             sap.PreClose(exc);
 
             Stream s = sap.RangeStream;
@@ -279,7 +281,7 @@ namespace Firmas
             byte[] outc = new byte[contentEstimated];
             PdfDictionary dic2 = new PdfDictionary();
             Array.Copy(pk, 0, outc, 0, (int)pk.Length);
-            dic2.Put(PdfName.CONTENTS, new PdfString(outc).SetHexWriting(true));
+            dic2.Put(PdfName.Contents, new PdfString(outc).SetHexWriting(true));
             sap.Close(dic2);
             var base64 = System.Convert.ToBase64String(temp.GetBuffer());
             MethodUsed = "El documento se firmó sin TimeStamp";
@@ -327,7 +329,8 @@ namespace Firmas
 
                 Pkcs12Store pk12 = null;
                 string alias = null;
-                pk12 = new Pkcs12Store(inPfx, password.ToCharArray());
+                pk12 = new Pkcs12StoreBuilder().Build();
+                pk12.Load(inPfx, password.ToCharArray());
                 foreach (string aliasTmp in pk12.Aliases)
                 {
                     if (pk12.IsKeyEntry(aliasTmp) && pk12.GetKey(aliasTmp).Key.IsPrivate)
@@ -350,10 +353,10 @@ namespace Firmas
                     PdfReader reader = new PdfReader(inp);
                     PdfStamper stp = PdfStamper.CreateSignature(reader, bais, '\0', null, true);
                     PdfSignatureAppearance sap = stp.SignatureAppearance;
-                    sap.SetCrypto(null, chain, null, PdfSignatureAppearance.WINCER_SIGNED);
+                    sap.SetCrypto(null, chain, null, PdfSignatureAppearance.WincerSigned);
                    
                     sap.SignDate = horaFirma;
-                    PdfSignature dic = new PdfSignature(PdfName.ADOBE_PPKLITE, PdfName.ADBE_PKCS7_DETACHED);
+                    PdfSignature dic = new PdfSignature(PdfName.AdobePpklite, PdfName.AdbePkcs7Detached);
                     if (esMultiple)
                     {
                         sap.Reason = razon;
@@ -366,8 +369,8 @@ namespace Firmas
                     sap.CryptoDictionary = dic;
 
                     int contentEstimated = 15000;
-                    Hashtable exc = new Hashtable();
-                    exc.Add(PdfName.CONTENTS, contentEstimated * 2 + 2);
+                    var exc = new System.util.NullValueDictionary<PdfName, int>();
+                    exc.Add(PdfName.Contents, contentEstimated * 2 + 2);
                     sap.PreClose(exc);
 
                     IDigest messageDigest = Org.BouncyCastle.Security.DigestUtilities.GetDigest("SHA256");
@@ -389,7 +392,7 @@ namespace Firmas
 
 
 
-                    ITSAClient tsc = new TSAClientBouncyCastle(urlTsa);
+                    ITsaClient tsc = new TsaClientBouncyCastle(urlTsa);
                     if (chain.Length >= 2)
                     {
                         if (respOcspSign == null)
@@ -403,13 +406,13 @@ namespace Firmas
                         }
                     }
 
-                    PdfPKCS7 sgn = new PdfPKCS7(foo, chain, null, "SHA256", false);
+                    PdfPkcs7 sgn = new PdfPkcs7(foo, chain, null, "SHA256", false);
 
 
-                    byte[] authenticatedAttributeBytes = sgn.GetAuthenticatedAttributeBytes(hash, timeStamp, respOcspSign);
+                    byte[] authenticatedAttributeBytes = PdfPkcs7.GetAuthenticatedAttributeBytes(hash, timeStamp, respOcspSign);
                     sgn.Update(authenticatedAttributeBytes, 0, authenticatedAttributeBytes.Length);
 
-                    byte[] encodedSig = sgn.GetEncodedPKCS7(hash, timeStamp, tsc, respOcspSign);
+                    byte[] encodedSig = sgn.GetEncodedPkcs7(hash, timeStamp, tsc, respOcspSign);
 
 
                     if (contentEstimated + 2 < encodedSig.Length)
@@ -420,7 +423,7 @@ namespace Firmas
 
                     PdfDictionary dic2 = new PdfDictionary();
 
-                    dic2.Put(PdfName.CONTENTS,
+                    dic2.Put(PdfName.Contents,
                         new PdfString(paddedSig).SetHexWriting(true));
 
 
@@ -452,7 +455,7 @@ namespace Firmas
             PdfStamper stamp = PdfStamper.CreateSignature(new PdfReader(archivo), temp, '\0', null, true);
             stamp.Writer.CloseStream = false;
             PdfSignatureAppearance sap = stamp.SignatureAppearance;
-            sap.SetCrypto(null, chain, null, PdfSignatureAppearance.WINCER_SIGNED);
+            sap.SetCrypto(null, chain, null, PdfSignatureAppearance.WincerSigned);
             // custom content:
             sap.Acro6Layers = true;
             sap.Render = PdfSignatureAppearance.SignatureRender.NameAndDescription;
@@ -465,7 +468,7 @@ namespace Firmas
             sap.Reason = razon;
             // This path ignores horaOcsp and stamps the current local time as the signing date.
             sap.SignDate = DateTime.Now;
-            PdfSignature dic = new PdfSignature(PdfName.ADOBE_PPKLITE, PdfName.ADBE_PKCS7_DETACHED);
+            PdfSignature dic = new PdfSignature(PdfName.AdobePpklite, PdfName.AdbePkcs7Detached);
             dic.Date = new PdfDate(sap.SignDate);
             if (sap.Reason != null)
                 dic.Reason = sap.Reason;
@@ -474,8 +477,8 @@ namespace Firmas
             sap.CryptoDictionary = dic;
 
             int contentEstimated = 4000;
-            Hashtable exc = new Hashtable();
-            exc[PdfName.CONTENTS] = contentEstimated * 2 + 2;
+            var exc = new System.util.NullValueDictionary<PdfName, int>();
+            exc[PdfName.Contents] = contentEstimated * 2 + 2;
             sap.PreClose(exc);
 
             Stream s = sap.RangeStream;
@@ -490,7 +493,7 @@ namespace Firmas
             byte[] outc = new byte[contentEstimated];
             PdfDictionary dic2 = new PdfDictionary();
             Array.Copy(pk, 0, outc, 0, (int)pk.Length);
-            dic2.Put(PdfName.CONTENTS, new PdfString(outc).SetHexWriting(true));
+            dic2.Put(PdfName.Contents, new PdfString(outc).SetHexWriting(true));
             sap.Close(dic2);
             var base64 = System.Convert.ToBase64String(temp.GetBuffer());
             MethodUsed = "El documento se firmó sin TimeStamp";

@@ -1,5 +1,4 @@
 using System;
-using Org.BouncyCastle.Crypto.Tls;
 using Org.BouncyCastle.X509;
 
 namespace InstaladorCertificados

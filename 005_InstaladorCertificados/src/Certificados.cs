@@ -129,7 +129,7 @@ namespace InstaladorCertificados
                 X509CertificateParser bouncyParser = new Org.BouncyCastle.X509.X509CertificateParser();
                 X509Certificate bouncy = bouncyParser.ReadCertificate(certificado);
 
-                var ass = (from v in bouncy.SubjectDN.GetValues().ToArray()
+                var ass = (from v in bouncy.SubjectDN.GetValueList().ToArray()
                            where v.ToString().ToLower().Contains("responsable")
                            select v);
                 if (ass != null)

@@ -137,7 +137,7 @@ namespace ServiceApp
             {               
                 X509CertificateParser parser = new X509CertificateParser();
                 X509Certificate obj = parser.ReadCertificate(certificado);
-                IEnumerable<object> rs = obj.SubjectDN.GetValues().ToArray<object>().Where(v => v.ToString().ToLower().Contains("responsable"));
+                IEnumerable<object> rs = obj.SubjectDN.GetValueList().ToArray<object>().Where(v => v.ToString().ToLower().Contains("responsable"));
                 if (rs != null)
                 {
                     if (rs.Count() > 0)

@@ -811,7 +811,7 @@ namespace ServiceApp
                     mBitacora.AddEvento(string.Format("Error Estatus servicio TSA {0}", resp.Status), false);
                 }
                 mHoraTSA = resp.TimeStampToken.TimeStampInfo.GenTime;
-                var issuer = ((X509CertStoreSelector)resp.TimeStampToken.SignerID).IssuerAsString.ToString();
+                var issuer = ((X509CertStoreSelector)resp.TimeStampToken.SignerID).Issuer.ToString();
                 int i = issuer.LastIndexOf("CN=");
                 var respEncoded = resp.GetEncoded();
                 if (respEncoded != null)

@@ -10,8 +10,6 @@ using System.Security.Cryptography.X509Certificates;
 using DataLayer;
 using ServiceApp.Windows;
 using ToolsInterfases;
-using InterfasesCDC;
-using CryptoCSharp;
 using Tools;
 
 using Firmas;

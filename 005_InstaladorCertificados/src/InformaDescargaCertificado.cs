@@ -1,0 +1,4 @@
+namespace FirmaDocumento
+{
+    public delegate void InformaDescargaCertificado(string message);
+}

@@ -1,0 +1,8 @@
+using System.Windows.Forms;
+
+namespace ServiceApp
+{
+    public partial class frmMain : Form
+    {
+    }
+}
