@@ -16,7 +16,7 @@ namespace DataLayer
         /// folder.
         /// </summary>
         public const string PathResourcesLocal = "Certificados\\JALMETRO_Resources.resx";
-        public const string PathCertificadosLocal = "Certificados\\xCertificados.xml";
+        public const string PathCertificadosLocal = ".\\Certificados\\xCertificados.xml";
 
         public string GetAllCertificados()
         {

@@ -8,7 +8,7 @@ namespace DataLayer
     public class DTsa
     {
 
-        public const string PathFileServersTsa = "TsaServers\\TSAServers.xml";
+        public const string PathFileServersTsa = ".\\TsaServers\\TSAServers.xml";
 
         public DTsa()
         {

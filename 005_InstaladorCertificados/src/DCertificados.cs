@@ -11,7 +11,7 @@ namespace InstaladorCertificados
     public class DCertificados
     {
         public const string PathResourcesLocal = "Certificados\\JALMETRO_Resources.resx";
-        public const string PathCertificadosLocal = "Certificados\\xCertificados.xml";
+        public const string PathCertificadosLocal = ".\\Certificados\\xCertificados.xml";
 
         public String GetAllCertificados()
         {

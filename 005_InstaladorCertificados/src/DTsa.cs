@@ -8,7 +8,7 @@ namespace InstaladorCertificados
     // Clase que contiene las rutas de operacion y manejador de archivos del folder TSA
     public class DTsa
     {
-        public const string PathFileServersTsa = "TsaServers\\TSAServers.xml";
+        public const string PathFileServersTsa = ".\\TsaServers\\TSAServers.xml";
 
         public DTsa()
         {

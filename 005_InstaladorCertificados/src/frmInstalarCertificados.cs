@@ -142,7 +142,7 @@ namespace InstaladorCertificados
 
         private void frmInstalarCertificados_FormClosing(object sender, FormClosingEventArgs e)
         {
-            Application.Exit();
+            if (e.CloseReason != CloseReason.ApplicationExitCall) Application.Exit();
         }      
 
       

@@ -471,7 +471,7 @@ namespace ServiceApp
 
                     //Se salta a la validacion del servidor
                     UrlOCSP = "http://www.sat.gob.mx/ocsp";
-                    request = WebRequest.Create(url);
+                    request = WebRequest.Create(UrlOCSP);
                     response = request.GetResponse();
                 }
 

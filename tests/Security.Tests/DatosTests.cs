@@ -16,10 +16,10 @@ namespace Security.Tests
             Directory.SetCurrentDirectory(Datos.CarpetaTemporal());
             try
             {
-                DTsa.BuildPath("Datos\\TsaServers\\TSAServers.xml");
+                DTsa.BuildPath(DTsa.PathFileServersTsa);
 
-                Assert.True(Directory.Exists(Path.Combine("Datos", "TsaServers")));
-                Assert.Equal(0, new FileInfo(Path.Combine("Datos", "TsaServers", "TSAServers.xml")).Length);
+                Assert.True(Directory.Exists("TsaServers"));
+                Assert.Equal(0, new FileInfo(Path.Combine("TsaServers", "TSAServers.xml")).Length);
             }
             finally
             {

@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Security.Cryptography.X509Certificates;
+using System.Threading;
 using System.Windows.Forms;
 using InstaladorCertificados;
 using Org.BouncyCastle.X509;
@@ -86,13 +87,20 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void SalirCierraLaForma()
+        public void SalirCierraElPrograma()
         {
-            var forma = new frmInstalarCertificados();
-            forma.Show();
-            ((Button)forma.Controls["btnSalir"]).PerformClick();
+            var forma = new frmInstalarCertificados[1];
+            var hilo = new Thread(() =>
+            {
+                forma[0] = new frmInstalarCertificados();
+                forma[0].Shown += (s, e) => ((Button)forma[0].Controls["btnSalir"]).PerformClick();
+                Application.Run(forma[0]);
+            });
+            hilo.SetApartmentState(ApartmentState.STA);
+            hilo.Start();
 
-            Assert.True(forma.IsDisposed);
+            Assert.True(hilo.Join(30000));
+            Assert.True(forma[0].IsDisposed);
         }
     }
 }
