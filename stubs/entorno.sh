@@ -2,7 +2,7 @@
 # El entorno en que corren todos los programas y pruebas, con los stand-ins de stubs/ en lugar de lo que
 # aqui no existe: arranca el servidor simulado (stubs/ServidorSimulado, que hace las veces del sitio de
 # certificados, del OCSP y de los servidores TSA) si nada escucha ya en su puerto, exporta MONO_IOMAP=all,
-# http_proxy/https_proxy hacia el, SIMULADO_DATOS y PATH con stubs/bin (explorer.exe), corre el comando
+# http_proxy/https_proxy hacia el, SIMULADO_DATOS, PATH con stubs/bin (explorer.exe) y EXPLORADOR_LOG, corre el comando
 # (bajo xvfb-run -a si no hay DISPLAY), detiene el servidor que arranco y sale con el codigo del comando.
 # No compila nada: antes, dotnet build Security.slnx.
 # Uso: stubs/entorno.sh <comando> [args...]   (desde cualquier carpeta)
@@ -32,7 +32,7 @@ if ! escucha; then
     escucha || { echo "entorno.sh: el servidor simulado no responde en el puerto $PUERTO" >&2; exit 1; }
 fi
 
-export MONO_IOMAP=all SIMULADO_DATOS="$DATOS" PATH="$STUBS/bin:$PATH"
+export MONO_IOMAP=all SIMULADO_DATOS="$DATOS" PATH="$STUBS/bin:$PATH" EXPLORADOR_LOG="${EXPLORADOR_LOG:-$DATOS/explorador.log}"
 export http_proxy="http://127.0.0.1:$PUERTO" https_proxy="http://127.0.0.1:$PUERTO"
 export HTTP_PROXY="$http_proxy" HTTPS_PROXY="$https_proxy" no_proxy="" NO_PROXY=""
 

@@ -477,6 +477,7 @@ namespace ServiceApp
 
                 mHoraSistema = DateTime.Now;
                 if (response.Headers["Date"] != null) mHoraOCSP = response.Headers["Date"].ToString();//Hora del servidor ocsp
+                response.Close();
                 return true;
             }//try
             catch (WebException ex)

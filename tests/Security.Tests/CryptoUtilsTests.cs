@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Security.Cryptography.X509Certificates;
@@ -51,12 +50,10 @@ namespace Security.Tests
         [Fact]
         public void DocConvertidorConvierteDocEnDocx()
         {
-            string dir = Datos.CarpetaTemporal();
-            File.WriteAllText(Path.Combine(dir, "carta.txt"), "Carta de prueba");
-            Process.Start(new ProcessStartInfo("soffice", "--headless --convert-to doc --outdir " + dir + " " + Path.Combine(dir, "carta.txt")) { UseShellExecute = false }).WaitForExit();
-            string docx = Path.Combine(dir, "carta.docx");
+            string doc = Datos.Doc(Path.Combine(Datos.CarpetaTemporal(), "carta.doc"));
+            string docx = Path.ChangeExtension(doc, ".docx");
 
-            Assert.Equal("convertido", new DocConvertidor().ConvertirDocx(Path.Combine(dir, "carta.doc"), docx));
+            Assert.Equal("convertido", new DocConvertidor().ConvertirDocx(doc, docx));
             Assert.True(MimeTypes.IsWord(docx));
         }
     }

@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using System.IO.Packaging;
 using System.Text;
 using iTextSharp.text;
@@ -48,6 +51,29 @@ namespace Security.Tests
                 documento.Close();
             }
             return ruta;
+        }
+
+        /// <summary>Un .doc real, hecho por LibreOffice a partir de texto.</summary>
+        public static string Doc(string ruta)
+        {
+            string texto = Path.ChangeExtension(ruta, ".txt");
+            File.WriteAllText(texto, "Documento de prueba");
+            Process.Start(new ProcessStartInfo("soffice", "--headless --convert-to doc --outdir " + Path.GetDirectoryName(ruta) + " " + texto) { UseShellExecute = false }).WaitForExit();
+            File.Delete(texto);
+            return ruta;
+        }
+
+        public static Dictionary<string, byte[]> Zip(byte[] zip)
+        {
+            var entradas = new Dictionary<string, byte[]>();
+            using (var archivo = new ZipArchive(new MemoryStream(zip)))
+                foreach (ZipArchiveEntry entrada in archivo.Entries)
+                    using (var contenido = new MemoryStream())
+                    {
+                        entrada.Open().CopyTo(contenido);
+                        entradas[entrada.Name] = contenido.ToArray();
+                    }
+            return entradas;
         }
 
         public static string Docx(string ruta)

@@ -1,5 +1,4 @@
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using Tools;
 using Xunit;
@@ -20,8 +19,7 @@ namespace Security.Tests
 
         private static string[] Entradas(byte[] zip)
         {
-            using (var archivo = new ZipArchive(new MemoryStream(zip)))
-                return archivo.Entries.Select(e => e.Name).OrderBy(n => n).ToArray();
+            return Datos.Zip(zip).Keys.OrderBy(n => n).ToArray();
         }
 
         [Fact]
