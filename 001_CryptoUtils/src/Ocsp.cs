@@ -4,7 +4,7 @@ namespace CryptoUtils
 
     using System;
     using System.Collections;
-    using System.Collections.Generic;
+    using System.Linq;
     using System.IO;
     using System.Net;
     using Org.BouncyCastle.Asn1;
@@ -46,11 +46,11 @@ namespace CryptoUtils
             gen.AddRequest(id);
 
             BigInteger nonce = BigInteger.ValueOf(DateTime.Now.Ticks/10000);
-            var oids = new List<DerObjectIdentifier>();
-            var values = new List<X509Extension>();
+            var oids = new ArrayList();
+            var values = new ArrayList();
             oids.Add(OcspObjectIdentifiers.PkixOcspNonce);
             values.Add(new X509Extension(false, new DerOctetString(nonce.ToByteArray())));
-            gen.SetRequestExtensions(new X509Extensions(oids, values));
+            gen.SetRequestExtensions(new X509Extensions(oids.Cast<DerObjectIdentifier>().ToList(), values.Cast<X509Extension>().ToList()));
 
             return gen.Generate();
         }
@@ -92,10 +92,10 @@ namespace CryptoUtils
                 gen.AddRequest(id);
                 BigInteger nonce = BigInteger.ValueOf(DateTime.Now.Ticks / 10000);
                 OcspReqGenerator g = gen;
-                var oids = new List<DerObjectIdentifier> { OcspObjectIdentifiers.PkixOcspNonce };
-                var values = new List<X509Extension>();
+                ArrayList oids = new ArrayList { OcspObjectIdentifiers.PkixOcspNonce };
+                ArrayList values = new ArrayList();
                 values.Add(new X509Extension(false, new DerOctetString(nonce.ToByteArray())));
-                g.SetRequestExtensions(new X509Extensions(oids, values));
+                g.SetRequestExtensions(new X509Extensions(oids.Cast<DerObjectIdentifier>().ToList(), values.Cast<X509Extension>().ToList()));
                 byte[] ocsp = gen.Generate().GetEncoded();
 
                 Stream stream = WebResponsePostOcsp(url, ocsp, ref horaOcsp, ref horaSistema);
@@ -110,20 +110,20 @@ namespace CryptoUtils
                 
                 string json = null;
 
-                if (OcspRespStatus.Successful == ocspResponse.Status)
+                if (OCSPRespGenerator.Successful == ocspResponse.Status)
                 {
                     json = "Successful";
 
                 }
-                else if (OcspRespStatus.InternalError == ocspResponse.Status)
+                else if (OCSPRespGenerator.InternalError == ocspResponse.Status)
                     json = "InternalError";
-                else if (OcspRespStatus.MalformedRequest == ocspResponse.Status)
+                else if (OCSPRespGenerator.MalformedRequest == ocspResponse.Status)
                     json = "MalformedRequest";
-                else if (OcspRespStatus.SigRequired == ocspResponse.Status)
+                else if (OCSPRespGenerator.SigRequired == ocspResponse.Status)
                     json = "SignatureRequired";
-                else if (OcspRespStatus.TryLater == ocspResponse.Status)
+                else if (OCSPRespGenerator.TryLater == ocspResponse.Status)
                     json = "TryLater";
-                else if (OcspRespStatus.Unauthorized == ocspResponse.Status)
+                else if (OCSPRespGenerator.Unauthorized == ocspResponse.Status)
                     json = "Unauthorized";
 
                 return json;
