@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.IO.Packaging;
+using System.Linq;
 using System.Text;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
@@ -30,7 +31,7 @@ namespace Security.Tests
 
         public static byte[] Ca()
         {
-            return File.ReadAllBytes(Directory.GetFiles(Path.Combine(Carpeta, "sitio"), "*.cer")[0]);
+            return File.ReadAllBytes(Directory.GetFiles(Path.Combine(Carpeta, "sitio"), "*.cer").Single());
         }
 
         public static string CarpetaTemporal()

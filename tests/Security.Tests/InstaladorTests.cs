@@ -12,9 +12,9 @@ namespace Security.Tests
 {
     public class InstaladorTests
     {
-        private static X509Certificate2 Leer(string archivo)
+        private static X509Certificate2 Leer(byte[] certificado)
         {
-            return new X509Certificate2(new X509CertificateParser().ReadCertificate(File.ReadAllBytes(archivo)).GetEncoded());
+            return new X509Certificate2(new X509CertificateParser().ReadCertificate(certificado).GetEncoded());
         }
 
         /// <summary>
@@ -59,15 +59,15 @@ namespace Security.Tests
         public void InstalarCertificadosRegistraRaizYAutoridad()
         {
             string xml;
-            X509Certificate2 raiz = Leer(Directory.GetFiles(Path.Combine(Datos.Carpeta, "sitio", "Root"), "*.cer").Single());
-            X509Certificate2 autoridad = Leer(Directory.GetFiles(Path.Combine(Datos.Carpeta, "sitio"), "*.cer").Single());
+            string archivoRaiz = Directory.GetFiles(Path.Combine(Datos.Carpeta, "sitio", "Root"), "*.cer").Single();
+            X509Certificate2 raiz = Leer(File.ReadAllBytes(archivoRaiz)), autoridad = Leer(Datos.Ca());
             Quita(StoreName.AuthRoot, raiz);
             Quita(StoreName.CertificateAuthority, autoridad);
 
             Assert.Equal(new[] { "Sus Certificados han sido instalados correctamente" }, Instala(out xml));
             Assert.True(Quita(StoreName.AuthRoot, raiz));
             Assert.True(Quita(StoreName.CertificateAuthority, autoridad));
-            Assert.Contains(Path.GetFileName(Directory.GetFiles(Path.Combine(Datos.Carpeta, "sitio", "Root"))[0]), xml);
+            Assert.Contains(Path.GetFileName(archivoRaiz), xml);
         }
 
         [Fact]
