@@ -142,7 +142,7 @@ namespace Security.Tests
             Assert.Equal("1 Documentos con error de 3", Campo<ToolStripMenuItem>("tsmNoFirmados").Text);
 
             string informe = Directory.GetFiles(Temporal, "*.html").Single();
-            Assert.EndsWith(Path.GetFileName(informe), Explorado(Campo<ToolStripMenuItem>("tsmNoFirmados").PerformClick));
+            Assert.Equal(informe, Explorado(Campo<ToolStripMenuItem>("tsmNoFirmados").PerformClick).Replace('\\', '/'));
             Assert.Contains("roto.pdf", File.ReadAllText(informe));
         }
 
@@ -170,7 +170,7 @@ namespace Security.Tests
             Firma("rbZip", Datos.Pdf(Path.Combine(dir, "a.pdf")), Path.Combine(dir, "salida.zip"), "valida", "incorrecta");
 
             string bitacora = Directory.GetFiles(Temporal, "*.xml").Single();
-            Assert.EndsWith(Path.GetFileName(bitacora), Explorado(Campo<ToolStripSplitButton>("tsbBitacora").PerformButtonClick));
+            Assert.Equal(bitacora, Explorado(Campo<ToolStripSplitButton>("tsbBitacora").PerformButtonClick).Replace('\\', '/'));
             using (var dialogos = new Dialogos())
             {
                 Campo<ServiceCriptoWindows>("mCliente").SaveBitacora(informe);

@@ -377,7 +377,7 @@ namespace ServiceApp.Windows
         public override void ShowBitacora(string nameBitacora)
         {
             if (!string.IsNullOrEmpty(nameBitacora))
-                System.Diagnostics.Process.Start("explorer.exe", nameBitacora);
+                System.Diagnostics.Process.Start("explorer.exe", "\"" + nameBitacora + "\"");
         }
         public virtual void ShowBitacora()
         {
