@@ -12,6 +12,7 @@ namespace CryptoUtils
     using Org.BouncyCastle.Asn1.X509;
     using Org.BouncyCastle.Math;
     using Org.BouncyCastle.Ocsp;
+    using Org.BouncyCastle.Utilities;
     using Org.BouncyCastle.X509;
 
     #endregion using
@@ -100,6 +101,7 @@ namespace CryptoUtils
 
                 Stream stream = WebResponsePostOcsp(url, ocsp, ref horaOcsp, ref horaSistema);
                 byte[] ocspResponseData = LeerStream(stream);
+                stream.Close();
                 System.IO.Directory.GetCurrentDirectory();
                 using (FileStream fs = new FileStream(pathOut + "Ocsp" + (consecutivoRes > 0 ? consecutivoRes.ToString() : "") + ".res", FileMode.Create))
                 {
@@ -112,8 +114,20 @@ namespace CryptoUtils
 
                 if (OCSPRespGenerator.Successful == ocspResponse.Status)
                 {
-                    json = "Successful";
-
+                    // Vale la respuesta firmada por la AC emisora o por un responder que ella emitio para OCSP, con
+                    // el nonce pedido si lo devuelve; su estado del certificado decide Successful, Revoked o Unknown.
+                    var basica = (BasicOcspResp)ocspResponse.GetResponseObject();
+                    bool firmada = basica.Verify(certResponsable.GetPublicKey())
+                        || basica.GetCerts().Any(c => ValidacionRuta(c.GetEncoded(), certificadoResponsable) && basica.Verify(c.GetPublicKey())
+                            && c.GetExtendedKeyUsage() != null && c.GetExtendedKeyUsage().Any(u => u.Id == KeyPurposeID.id_kp_OCSPSigning.Id));
+                    Asn1OctetString nonceRespuesta = basica.GetExtensionValue(OcspObjectIdentifiers.PkixOcspNonce);
+                    if (!firmada || (nonceRespuesta != null && !Arrays.AreEqual(nonceRespuesta.GetOctets(), nonce.ToByteArray())))
+                        throw new OcspException("La respuesta OCSP no es valida");
+                    SingleResp respuesta = basica.Responses.FirstOrDefault(r => r.GetCertID().SerialNumber.Equals(cert.SerialNumber) && r.GetCertID().MatchesIssuer(certResponsable));
+                    if (respuesta != null && respuesta.GetCertStatus() == CertificateStatus.Good)
+                        json = "Successful";
+                    else
+                        json = respuesta != null && respuesta.GetCertStatus() is RevokedStatus ? "Revoked" : "Unknown";
                 }
                 else if (OCSPRespGenerator.InternalError == ocspResponse.Status)
                     json = "InternalError";

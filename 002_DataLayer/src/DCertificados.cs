@@ -65,10 +65,11 @@ namespace DataLayer
 
         public byte[] DownloadFile(string url)
         {
-            string webPage = GetRequest(url);
-            // The bytes are the UTF-8 encoding of the decoded text, so binary content does not
-            // come back byte for byte.
-            return Encoding.UTF8.GetBytes(webPage);
+            // The body is taken as bytes, so a binary (DER) certificate comes back byte for byte.
+            using (WebClient cliente = new WebClient())
+            {
+                return cliente.DownloadData(url);
+            }
         }
 
         public List<string> GetListFiles2(string url)

@@ -129,7 +129,7 @@ namespace Tools
             try
             {
                 Log log = new Log(String.Format("Error:[{0}] Pila[{1}]", error.Message, error.StackTrace));
-                AddEvento((ILog)log);
+                id = AddEvento((ILog)log);
                 if(error.InnerException!=null)
                 {
                     AddEvento(error.InnerException);
@@ -183,7 +183,7 @@ namespace Tools
             
             foreach (var evento in Eventos)
             {
-                eventos.Append(string.Format("<tr><td  style=\"border:1px solid black;\">{0}</th><td  style=\"border:1px solid black;\">{1}</td></tr>{2}", evento.Documento, evento.Proceso, Environment.NewLine));
+                eventos.Append(string.Format("<tr><td  style=\"border:1px solid black;\">{0}</td><td  style=\"border:1px solid black;\">{1}</td></tr>{2}", evento.Documento, evento.Proceso, Environment.NewLine));
             }
             eventos.Append(string.Format("</table>"));
             return eventos.ToString();

@@ -53,6 +53,7 @@ namespace Tools
             Directory.Delete(strrutaZip, true);
             if (bEncripta){
                 byte[] bytes = LeerArchivos(strPath + @"\" + Path.GetFileName(strNomDes.Replace(JALMETRO, ZIP)));
+                if (bytes == null) return;
                 FileInfo fi = new FileInfo(strPath + @"\" + Path.GetFileName  (strNomDes.Replace(JALMETRO, ZIP)));
                 fi.Delete();
                 String strArchivo = new CifradoDes().Encrypt(bytes, llaveEncriptaZip);

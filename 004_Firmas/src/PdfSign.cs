@@ -207,10 +207,11 @@ namespace Firmas
 
                     var base64 = System.Convert.ToBase64String(bais.GetBuffer());
                 }
+                else
+                    throw new Exception("El archivo PKCS#12 no contiene una llave privada");
 
 
-                // This message is set even when the store holds no private key and nothing was
-                // signed; in that case an empty stream is returned.
+                // Set only once the document was signed; a store with no private key throws above.
                 MethodUsed = string.Format("El documento se firmó con servidor TimeStamp {0}", urlTsa);
             }
             catch
@@ -433,6 +434,8 @@ namespace Firmas
 
                     var base64 = System.Convert.ToBase64String(bais.GetBuffer());
                 }
+                else
+                    throw new Exception("El archivo PKCS#12 no contiene una llave privada");
 
 
                 MethodUsed = string.Format("El documento se firmó con servidor TimeStamp {0}", urlTsa);

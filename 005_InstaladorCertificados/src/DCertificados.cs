@@ -73,8 +73,10 @@ namespace InstaladorCertificados
 
         public byte[] DownloadFile(string url)
         {
-            string resultado = GetRequest(url);
-            return System.Text.Encoding.UTF8.GetBytes(resultado);
+            using (WebClient oWebClient = new WebClient())
+            {
+                return oWebClient.DownloadData(url);
+            }
         }
 
         public List<string> GetListFiles2(string url)

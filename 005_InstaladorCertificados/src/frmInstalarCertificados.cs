@@ -26,7 +26,7 @@ namespace InstaladorCertificados
                 mEstatus = RevisaCertificadosOnLine(true, "http://diariooficial.gob.mx/certificadosSAT/lista.txt", null);
                 mAllCertificados = Certificados.Parse(Certificados.GetCertificados());
                 RegistraCertificados(mAllCertificados);
-                mEstatus = RevisaCertificadosOnLine(false, "http://diariooficial.gob.mx/certificadosSAT/lista.txt", null);
+                mEstatus &= RevisaCertificadosOnLine(false, "http://diariooficial.gob.mx/certificadosSAT/lista.txt", null);
                 mAllCertificados = Certificados.Parse(Certificados.GetCertificados());
                 RegistraCertificados(mAllCertificados);
 
@@ -59,7 +59,7 @@ namespace InstaladorCertificados
             bool mError = false;
             try
             {
-                Certificados mAllCertificados = new Certificados();
+                Certificados mAllCertificados = Certificados.Parse(Certificados.GetCertificados()) ?? new Certificados();
                 DCertificados mDescargaCertificados = new DCertificados();
                 List<string> mListCertificados = mDescargaCertificados.GetListFiles(url, !isRoot);
                 if (!isRoot)
@@ -70,7 +70,7 @@ namespace InstaladorCertificados
                 AllOnlineCertificados.AddRange(mListCertificados);
                 List<string> mCertificadosFaltantes = mAllCertificados.RevisaCertificadosFaltantes(isRoot, mListCertificados, url, infoDescargaCertificadop);
                 mAllCertificados.Save("Certificados\\xCertificados.xml");
-                mError = true;
+                mError = mCertificadosFaltantes.Count == 0;
             }
             catch (Exception)
             {

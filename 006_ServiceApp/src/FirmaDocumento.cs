@@ -121,8 +121,8 @@ namespace ServiceApp
             set
             {
                 mError = value;
-                if (mError) esError = "No";
-                else esError = "Si";
+                if (mError) esError = "Si";
+                else esError = "No";
             }
         }
 
@@ -258,9 +258,9 @@ namespace ServiceApp
                             {
                                 MemoryStream GenPdfFirmado;
                                 GenPdfFirmado = PdfFirmante.FirmarMultiplePdfByTsa(UrlOCSP, mUrlServerTsa, documentoFirmar, certificadoNuevo, certificadOriginal, clave, GetHoraFirmas(), mHoraFirma, ref mResOcspSignDocs, ref resOCSP, esMultiple, mHoraTSA, razon, ubicacion);
-                                using (FileStream archivoGenerado = new FileStream(rutaTmp + "\\" + Path.GetFileNameWithoutExtension(fileName) + ".pdf", FileMode.OpenOrCreate))
+                                using (FileStream archivoGenerado = new FileStream(rutaTmp + "\\" + Path.GetFileNameWithoutExtension(fileName) + ".pdf", FileMode.Create))
                                 {
-                                    archivoGenerado.Write(GenPdfFirmado.GetBuffer(), 0, GenPdfFirmado.GetBuffer().Length);
+                                    archivoGenerado.Write(GenPdfFirmado.ToArray(), 0, GenPdfFirmado.ToArray().Length);
                                     archivoGenerado.Dispose();
                                 }//FileStream
                             }//if (timeStamp)
@@ -268,9 +268,9 @@ namespace ServiceApp
                             {
                                 MemoryStream GenPdfFirmado;
                                 GenPdfFirmado = PdfFirmante.FirmarMultiplePdfInvisible(documentoFirmar, certificadoNuevo, certificadOriginal, clave, GetHoraFirmas(), mHoraFirma, ref resOCSP, esMultiple, razon, ubicacion);
-                                using (FileStream archivoGenerado = new FileStream(rutaTmp + "\\" + Path.GetFileNameWithoutExtension(fileName) + ".pdf", FileMode.OpenOrCreate))
+                                using (FileStream archivoGenerado = new FileStream(rutaTmp + "\\" + Path.GetFileNameWithoutExtension(fileName) + ".pdf", FileMode.Create))
                                 {
-                                    archivoGenerado.Write(GenPdfFirmado.GetBuffer(), 0, GenPdfFirmado.GetBuffer().Length);
+                                    archivoGenerado.Write(GenPdfFirmado.ToArray(), 0, GenPdfFirmado.ToArray().Length);
                                     archivoGenerado.Dispose();
                                 }//FileStream
                             }
@@ -279,9 +279,9 @@ namespace ServiceApp
                         {
                             MemoryStream GenPdfFirmado;
                             GenPdfFirmado = PdfFirmante.FirmarPdfByTsa(UrlOCSP, mUrlServerTsa, documentoFirmar, certificadoNuevo, certificadOriginal, clave, GetHoraFirmas(), mHoraFirma, ref mResOcspSignDocs, ref resOCSP, esMultiple);
-                            using (FileStream archivoGenerado = new FileStream(rutaTmp + "\\" + Path.GetFileNameWithoutExtension(fileName) + ".pdf", FileMode.OpenOrCreate))
+                            using (FileStream archivoGenerado = new FileStream(rutaTmp + "\\" + Path.GetFileNameWithoutExtension(fileName) + ".pdf", FileMode.Create))
                             {
-                                archivoGenerado.Write(GenPdfFirmado.GetBuffer(), 0, GenPdfFirmado.GetBuffer().Length);
+                                archivoGenerado.Write(GenPdfFirmado.ToArray(), 0, GenPdfFirmado.ToArray().Length);
                                 archivoGenerado.Dispose();
                             }//FileStream
                         }//else multiple
@@ -524,6 +524,7 @@ namespace ServiceApp
             {
                 mError = true;
                 OnError(eInterno);
+                return false;
             }
             return true;
         }
@@ -588,6 +589,7 @@ namespace ServiceApp
             {
                 mError = true;
                 OnError(eInterno);
+                return false;
             }
             return true;
         }

@@ -329,9 +329,11 @@ namespace ServiceApp
                 mBitacora.Proceso = string.Format("Validando entradas ...");
 
                 // Returning here still runs the finally block, so the messages and the final log
-                // are produced even when the inputs are invalid.
+                // are produced even when the inputs are invalid; the logged error keeps the run
+                // from being reported as successful.
                 if (!ValidarArchivosEntrada())
                 {
+                    mBitacora.AddEvento("Las entradas no son validas, no se firmo ningun documento");
                     ReportaAvance(10);
                     return;
                 }

@@ -64,7 +64,7 @@ namespace ServidorSimulado
                     catch (Exception ex) { r = new Respuesta(500, ex.Message); }
                     Console.WriteLine("{0} {1} -> {2}", p.Metodo, p.Ruta, r.Codigo);
                     // Sin Content-Length (el cuerpo acaba al cerrar): con el, Mono no libera la conexion de un POST
-                    // cuya respuesta no se cierra (Ocsp.Validar) y la tercera peticion al host espera sin fin.
+                    // cuya respuesta no se cierra, y la tercera peticion al host espera sin fin.
                     string cabeza = string.Format("HTTP/1.1 {0} {1}\r\nDate: {2:R}\r\nContent-Type: {3}\r\nConnection: close\r\nProxy-Connection: close\r\n\r\n",
                         r.Codigo, Razon(r.Codigo), DateTime.UtcNow, r.Tipo);
                     byte[] b = Encoding.ASCII.GetBytes(cabeza);

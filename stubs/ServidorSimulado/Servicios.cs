@@ -50,20 +50,9 @@ namespace ServidorSimulado
             {
                 bool esRaiz = ruta.ToLowerInvariant().EndsWith("/root/" + archivo.ToLowerInvariant());
                 string cer = Path.Combine(esRaiz ? pki.Raiz : pki.Sitio, archivo);
-                if (File.Exists(cer)) return new Respuesta(200, Pem(File.ReadAllBytes(cer)));
+                if (File.Exists(cer)) return new Respuesta(200, "application/pkix-cert", File.ReadAllBytes(cer));
             }
             return new Respuesta(404, "No encontrado");
-        }
-
-        /// <summary>El certificado como texto PEM (DCertificados.DownloadFile lee el cuerpo como texto).</summary>
-        static string Pem(byte[] cer)
-        {
-            string texto = Encoding.ASCII.GetString(cer);
-            if (texto.StartsWith("-----BEGIN")) return texto;
-            string b64 = Convert.ToBase64String(cer);
-            var sb = new StringBuilder("-----BEGIN CERTIFICATE-----\n");
-            for (int i = 0; i < b64.Length; i += 64) sb.Append(b64.Substring(i, Math.Min(64, b64.Length - i))).Append('\n');
-            return sb.Append("-----END CERTIFICATE-----\n").ToString();
         }
 
         /// <summary>La lista de servidores TSA tal como la escribe CTsa.ToXml (XmlSerializer de List&lt;CTsa&gt;, espacio de nombres " ").</summary>

@@ -68,6 +68,7 @@ namespace Security.Tests
             Assert.True(Quita(StoreName.AuthRoot, raiz));
             Assert.True(Quita(StoreName.CertificateAuthority, autoridad));
             Assert.Contains(Path.GetFileName(archivoRaiz), xml);
+            Assert.Contains(Path.GetFileName(Directory.GetFiles(Path.Combine(Datos.Carpeta, "sitio"), "*.cer").Single()), xml);
         }
 
         [Fact]
@@ -83,6 +84,21 @@ namespace Security.Tests
             finally
             {
                 WebRequest.DefaultWebProxy = proxy;
+            }
+        }
+
+        [Fact]
+        public void InstalarCertificadosConUnCertificadoIlegibleMuestraElError()
+        {
+            string xml, roto = Path.Combine(Datos.Carpeta, "sitio", "Roto.cer");
+            File.WriteAllText(roto, "no soy un certificado");
+            try
+            {
+                Assert.StartsWith("Ocurrió un error al descargar los certificados", Instala(out xml).Single());
+            }
+            finally
+            {
+                File.Delete(roto);
             }
         }
 

@@ -10,14 +10,16 @@ namespace Security.Tests
     /// </summary>
     public class OcspTests
     {
-        [Fact]
-        public void ValidarRespondeSuccessfulYEscribeElRes()
+        [Theory]
+        [InlineData("valida", "Successful")]
+        [InlineData("revocada", "Revoked")]
+        public void ValidarDiceElEstadoDelCertificadoYEscribeElRes(string efirma, string estado)
         {
             string salida = Datos.CarpetaTemporal() + Path.DirectorySeparatorChar;
             string algoritmo = null;
             DateTime horaOcsp = DateTime.MinValue, horaSistema = DateTime.MinValue;
 
-            Assert.Equal("Successful", new Ocsp().Validar("http://www.sat.gob.mx/ocsp", Datos.Cer("valida"), salida, ref algoritmo, 0, Datos.Ca(), ref horaOcsp, ref horaSistema));
+            Assert.Equal(estado, new Ocsp().Validar("http://www.sat.gob.mx/ocsp", Datos.Cer(efirma), salida, ref algoritmo, 0, Datos.Ca(), ref horaOcsp, ref horaSistema));
             Assert.True(new FileInfo(salida + "Ocsp.res").Length > 0);
         }
 

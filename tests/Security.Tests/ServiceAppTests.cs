@@ -220,19 +220,23 @@ namespace Security.Tests
                 Assert.False(File.Exists(salida));
         }
 
-        [Fact]
-        public void ZipNoFirmaDosDocumentos()
+        [Theory]
+        [InlineData(0, "No se seleccionaron documentos para firmar")]
+        [InlineData(2, "Solo es posible firmar un solo documento")]
+        public void ZipFirmaSoloUnDocumento(int documentos, string motivo)
         {
             var cliente = new ClienteZip(Campo<ToolStripSplitButton>("tsbBitacora"), Campo<ToolStripStatusLabel>("tslMensaje"), Campo<ToolStripProgressBar>("tspProgreso"), Campo<Dictionary<string, object>>("mControles"));
-            cliente.AddFileToSign("a.pdf", new byte[] { 1 });
-            cliente.AddFileToSign("b.pdf", new byte[] { 2 });
+            for (int i = 0; i < documentos; i++)
+                cliente.AddFileToSign(i + ".pdf", new byte[] { 1 });
             cliente.LlavePrivada = "clave";
             using (var dialogos = new Dialogos())
             {
                 cliente.IniciaWorkAsync();
                 Espera(() => dialogos.Mensajes.Contains(Otro));
-                Assert.Contains("Solo es posible firmar un solo documento", dialogos.Mensajes);
+                Assert.Contains(motivo, dialogos.Mensajes);
+                Assert.DoesNotContain(Exito, dialogos.Mensajes);
             }
+            Assert.DoesNotContain("Pila[", File.ReadAllText(Directory.GetFiles(Temporal, "*.xml").Single()));
         }
     }
 }

@@ -29,8 +29,8 @@ namespace ServiceApp.Windows
         }
 
         /// <summary>
-        /// As in ClienteZip: more than one document fails validation, the first one is always
-        /// checked, and an empty list throws at Documentos[0].
+        /// As in ClienteZip: more than one document fails validation, and the first one, when
+        /// there is one, is checked.
         /// </summary>
         protected override bool ValidarArchivosEntrada()
         {
@@ -40,7 +40,7 @@ namespace ServiceApp.Windows
                 ShowError("Solo es posible firmar un solo documento");
                 bValida = false;
             }
-            mFirmaDocumento.ValidaArchivo(Documentos[0].Ruta, Documentos[0].Contenido);
+            if (Documentos.Count() > 0) mFirmaDocumento.ValidaArchivo(Documentos[0].Ruta, Documentos[0].Contenido);
             if (mFirmaDocumento.Error) bValida = false;
             return bValida;
         }

@@ -109,7 +109,8 @@ namespace ServiceApp.Windows
 
         /// <summary>
         /// The call counter is passed to the OCSP check; a failed check throws, so the current
-        /// document is recorded as not signed.
+        /// document is recorded as not signed, and reopens the window so the next document is
+        /// checked again.
         /// </summary>
         protected virtual void RealizaValidaciones(byte[] nuevoCertificado)
         {
@@ -118,15 +119,17 @@ namespace ServiceApp.Windows
 
             if (mFirmaDocumento.Error)
             {
+                mHoraInicioProceso = DateTime.MinValue;
                 throw new Exception(mFirmaDocumento.MensajePrincipal);
             }
         }
 
         protected override void FirmaDocumentos(byte[] nuevoCertificado)
         {
-            // Failures log starts empty for each run, and the five-minute window starts now, so
-            // the first document is signed without an OCSP check.
+            // Failures log and signed count start empty for each run, and the five-minute window
+            // starts now, so the first document is signed without an OCSP check.
             mBitacoraFilesNoSign = new Tools.Bitacora();
+            mDocsOK = 0;
             mHoraInicioProceso = DateTime.Now;
             foreach (var item in Documentos)
             {

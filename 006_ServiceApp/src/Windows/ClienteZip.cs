@@ -28,8 +28,8 @@ namespace ServiceApp.Windows
         }
 
         /// <summary>
-        /// More than one document fails validation, but the first document is still checked by
-        /// ValidaArchivo, so an empty list throws at Documentos[0].
+        /// More than one document fails validation, but the first document, when there is one, is
+        /// still checked by ValidaArchivo.
         /// </summary>
         protected override bool ValidarArchivosEntrada()
         {
@@ -39,7 +39,7 @@ namespace ServiceApp.Windows
                 ShowError("Solo es posible firmar un solo documento");
                 bValida = false;
             }
-            mFirmaDocumento.ValidaArchivo(Documentos[0].Ruta, Documentos[0].Contenido);
+            if (Documentos.Count() > 0) mFirmaDocumento.ValidaArchivo(Documentos[0].Ruta, Documentos[0].Contenido);
             if (mFirmaDocumento.Error) bValida = false;
             return bValida;
         }
