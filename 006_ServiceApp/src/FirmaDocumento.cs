@@ -260,7 +260,7 @@ namespace ServiceApp
                                 GenPdfFirmado = PdfFirmante.FirmarMultiplePdfByTsa(UrlOCSP, mUrlServerTsa, documentoFirmar, certificadoNuevo, certificadOriginal, clave, GetHoraFirmas(), mHoraFirma, ref mResOcspSignDocs, ref resOCSP, esMultiple, mHoraTSA, razon, ubicacion);
                                 using (FileStream archivoGenerado = new FileStream(rutaTmp + "\\" + Path.GetFileNameWithoutExtension(fileName) + ".pdf", FileMode.Create))
                                 {
-                                    archivoGenerado.Write(GenPdfFirmado.ToArray(), 0, GenPdfFirmado.ToArray().Length);
+                                    GenPdfFirmado.WriteTo(archivoGenerado);
                                     archivoGenerado.Dispose();
                                 }//FileStream
                             }//if (timeStamp)
@@ -270,7 +270,7 @@ namespace ServiceApp
                                 GenPdfFirmado = PdfFirmante.FirmarMultiplePdfInvisible(documentoFirmar, certificadoNuevo, certificadOriginal, clave, GetHoraFirmas(), mHoraFirma, ref resOCSP, esMultiple, razon, ubicacion);
                                 using (FileStream archivoGenerado = new FileStream(rutaTmp + "\\" + Path.GetFileNameWithoutExtension(fileName) + ".pdf", FileMode.Create))
                                 {
-                                    archivoGenerado.Write(GenPdfFirmado.ToArray(), 0, GenPdfFirmado.ToArray().Length);
+                                    GenPdfFirmado.WriteTo(archivoGenerado);
                                     archivoGenerado.Dispose();
                                 }//FileStream
                             }
@@ -281,7 +281,7 @@ namespace ServiceApp
                             GenPdfFirmado = PdfFirmante.FirmarPdfByTsa(UrlOCSP, mUrlServerTsa, documentoFirmar, certificadoNuevo, certificadOriginal, clave, GetHoraFirmas(), mHoraFirma, ref mResOcspSignDocs, ref resOCSP, esMultiple);
                             using (FileStream archivoGenerado = new FileStream(rutaTmp + "\\" + Path.GetFileNameWithoutExtension(fileName) + ".pdf", FileMode.Create))
                             {
-                                archivoGenerado.Write(GenPdfFirmado.ToArray(), 0, GenPdfFirmado.ToArray().Length);
+                                GenPdfFirmado.WriteTo(archivoGenerado);
                                 archivoGenerado.Dispose();
                             }//FileStream
                         }//else multiple
