@@ -119,24 +119,22 @@ namespace CryptoUtils
             catch (Exception)
             {
             }
-            _Document ok = oDoc;
             lcFile = fileOut;
             confirmConvert = format;
             copyRtf = Type.Missing;
             format1 = Type.Missing;
-            ok.SaveAs(ref lcFile, ref confirmConvert, ref copyRtf, ref format1, ref format1, ref format1, ref format1,
+            oDoc.SaveAs(ref lcFile, ref confirmConvert, ref copyRtf, ref format1, ref format1, ref format1, ref format1,
                       ref format1, ref format1, ref format1, ref format1, ref format1, ref format1, ref format1,
                       ref format1, ref format1);
-            object pour = copyRtf;
-            object wat = copyRtf;
+            object saveChanges = copyRtf;
+            object originalFormat = copyRtf;
             format1 = copyRtf;
-            oDoc.Close(ref pour, ref wat, ref format1);
+            oDoc.Close(ref saveChanges, ref originalFormat, ref format1);
             oDoc = null;
-            _Application hm = oWord;
-            pour = copyRtf;
-            wat = copyRtf;
+            saveChanges = copyRtf;
+            originalFormat = copyRtf;
             format1 = copyRtf;
-            hm.Quit(ref pour, ref wat, ref format1);
+            oWord.Quit(ref saveChanges, ref originalFormat, ref format1);
             oWord = null;
             return "convertido";
         }
