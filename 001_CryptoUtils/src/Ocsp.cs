@@ -92,17 +92,15 @@ namespace CryptoUtils
                 var gen = new OcspReqGenerator();
                 gen.AddRequest(id);
                 BigInteger nonce = BigInteger.ValueOf(DateTime.Now.Ticks / 10000);
-                OcspReqGenerator g = gen;
                 ArrayList oids = new ArrayList { OcspObjectIdentifiers.PkixOcspNonce };
                 ArrayList values = new ArrayList();
                 values.Add(new X509Extension(false, new DerOctetString(nonce.ToByteArray())));
-                g.SetRequestExtensions(new X509Extensions(oids.Cast<DerObjectIdentifier>().ToList(), values.Cast<X509Extension>().ToList()));
+                gen.SetRequestExtensions(new X509Extensions(oids.Cast<DerObjectIdentifier>().ToList(), values.Cast<X509Extension>().ToList()));
                 byte[] ocsp = gen.Generate().GetEncoded();
 
                 Stream stream = WebResponsePostOcsp(url, ocsp, ref horaOcsp, ref horaSistema);
                 byte[] ocspResponseData = LeerStream(stream);
                 stream.Close();
-                System.IO.Directory.GetCurrentDirectory();
                 using (FileStream fs = new FileStream(pathOut + "Ocsp" + (consecutivoRes > 0 ? consecutivoRes.ToString() : "") + ".res", FileMode.Create))
                 {
                     fs.Write(ocspResponseData, 0, ocspResponseData.Length);
@@ -110,7 +108,7 @@ namespace CryptoUtils
                 }
                 var ocspResponse = new OcspResp(ocspResponseData);
                 
-                string json = null;
+                string estado = null;
 
                 if (OCSPRespGenerator.Successful == ocspResponse.Status)
                 {
@@ -125,22 +123,22 @@ namespace CryptoUtils
                         throw new OcspException("La respuesta OCSP no es valida");
                     SingleResp respuesta = basica.Responses.FirstOrDefault(r => r.GetCertID().SerialNumber.Equals(cert.SerialNumber) && r.GetCertID().MatchesIssuer(certResponsable));
                     if (respuesta != null && respuesta.GetCertStatus() == CertificateStatus.Good)
-                        json = "Successful";
+                        estado = "Successful";
                     else
-                        json = respuesta != null && respuesta.GetCertStatus() is RevokedStatus ? "Revoked" : "Unknown";
+                        estado = respuesta != null && respuesta.GetCertStatus() is RevokedStatus ? "Revoked" : "Unknown";
                 }
                 else if (OCSPRespGenerator.InternalError == ocspResponse.Status)
-                    json = "InternalError";
+                    estado = "InternalError";
                 else if (OCSPRespGenerator.MalformedRequest == ocspResponse.Status)
-                    json = "MalformedRequest";
+                    estado = "MalformedRequest";
                 else if (OCSPRespGenerator.SigRequired == ocspResponse.Status)
-                    json = "SignatureRequired";
+                    estado = "SignatureRequired";
                 else if (OCSPRespGenerator.TryLater == ocspResponse.Status)
-                    json = "TryLater";
+                    estado = "TryLater";
                 else if (OCSPRespGenerator.Unauthorized == ocspResponse.Status)
-                    json = "Unauthorized";
+                    estado = "Unauthorized";
 
-                return json;
+                return estado;
             }
             catch (Exception ex)
             {
