@@ -42,7 +42,7 @@ namespace Firmas
             inPfx.Close();
             if (pk12 != null && alias != null)
             {
-                ICipherParameters foo = pk12.GetKey(alias).Key;
+                ICipherParameters privateKey = pk12.GetKey(alias).Key;
                 X509CertificateEntry[] ce = pk12.GetCertificateChain(alias);
                 X509Certificate[] chain = new X509Certificate[ce.Length];
                 for (int k = 0; k < ce.Length; ++k)
@@ -91,7 +91,7 @@ namespace Firmas
                 inPfx.Close();
                 if (pk12 != null && alias != null)
                 {
-                    ICipherParameters foo = pk12.GetKey(alias).Key;
+                    ICipherParameters privateKey = pk12.GetKey(alias).Key;
                     X509CertificateEntry[] ce = pk12.GetCertificateChain(alias);
                     X509Certificate[] chain = new X509Certificate[ce.Length];
                     for (int k = 0; k < ce.Length; ++k)
@@ -171,7 +171,7 @@ namespace Firmas
 
                     // The key comes from the PKCS#12 entry, so this path signs in process with
                     // BouncyCastle; the fallback path signs through the Windows CMS API instead.
-                    PdfPkcs7 sgn = new PdfPkcs7(foo, chain, null, "SHA256", false);
+                    PdfPkcs7 sgn = new PdfPkcs7(privateKey, chain, null, "SHA256", false);
 
 
                     // The authenticated attributes bind the document hash, signing time and OCSP
@@ -203,9 +203,6 @@ namespace Firmas
 
 
                     sap.Close(dic2);
-
-
-                    var base64 = System.Convert.ToBase64String(bais.GetBuffer());
                 }
                 else
                     throw new Exception("El archivo PKCS#12 no contiene una llave privada");
@@ -232,7 +229,6 @@ namespace Firmas
         public MemoryStream FirmarPdfInvisible(byte[] archivo, byte[] pkcs12, byte[] certificado, string password, string horaFirmas, DateTime horaOcsp, ref string MethodUsed, bool esMultiple)
         {
             X509Certificate[] chain = new X509Certificate[] { new X509CertificateParser().ReadCertificate(certificado) };
-            MemoryStream sal = new MemoryStream(archivo);
             MemoryStream temp = new MemoryStream();
             PdfStamper stamp = PdfStamper.CreateSignature(new PdfReader(archivo), temp, '\0', null, true);
             // Keeps temp open after Close so the signed bytes can be returned to the caller.
@@ -273,7 +269,7 @@ namespace Firmas
             byte[] buff = new byte[8192];
             int read;
 
-            while ((read = s.Read(buff, 0, 8192)) > 0)
+            while ((read = s.Read(buff, 0, buff.Length)) > 0)
                 ms.Write(buff, 0, read);
             // The key is loaded from the same PKCS#12 with the framework loader, which needs the
             // password to be right.
@@ -281,10 +277,9 @@ namespace Firmas
             byte[] pk = SignMsg(ms.ToArray(), cert, true);
             byte[] outc = new byte[contentEstimated];
             PdfDictionary dic2 = new PdfDictionary();
-            Array.Copy(pk, 0, outc, 0, (int)pk.Length);
+            Array.Copy(pk, 0, outc, 0, pk.Length);
             dic2.Put(PdfName.Contents, new PdfString(outc).SetHexWriting(true));
             sap.Close(dic2);
-            var base64 = System.Convert.ToBase64String(temp.GetBuffer());
             MethodUsed = "El documento se firmó sin TimeStamp";
             return temp;
         }
@@ -345,7 +340,7 @@ namespace Firmas
                 inPfx.Close();
                 if (pk12 != null && alias != null)
                 {
-                    ICipherParameters foo = pk12.GetKey(alias).Key;
+                    ICipherParameters privateKey = pk12.GetKey(alias).Key;
                     X509CertificateEntry[] ce = pk12.GetCertificateChain(alias);
                     X509Certificate[] chain = new X509Certificate[ce.Length];
                     for (int k = 0; k < ce.Length; ++k)
@@ -407,7 +402,7 @@ namespace Firmas
                         }
                     }
 
-                    PdfPkcs7 sgn = new PdfPkcs7(foo, chain, null, "SHA256", false);
+                    PdfPkcs7 sgn = new PdfPkcs7(privateKey, chain, null, "SHA256", false);
 
 
                     byte[] authenticatedAttributeBytes = PdfPkcs7.GetAuthenticatedAttributeBytes(hash, timeStamp, respOcspSign);
@@ -430,9 +425,6 @@ namespace Firmas
 
 
                     sap.Close(dic2);
-
-
-                    var base64 = System.Convert.ToBase64String(bais.GetBuffer());
                 }
                 else
                     throw new Exception("El archivo PKCS#12 no contiene una llave privada");
@@ -453,7 +445,6 @@ namespace Firmas
         public MemoryStream FirmarMultiplePdfInvisible(byte[] archivo, byte[] pkcs12, byte[] certificado, string password, string horaFirmas, DateTime horaOcsp, ref string MethodUsed, bool esMultiple ,  string razon, string ubicacion)
         {
             X509Certificate[] chain = new X509Certificate[] { new X509CertificateParser().ReadCertificate(certificado) };
-            MemoryStream sal = new MemoryStream(archivo);
             MemoryStream temp = new MemoryStream();
             PdfStamper stamp = PdfStamper.CreateSignature(new PdfReader(archivo), temp, '\0', null, true);
             stamp.Writer.CloseStream = false;
@@ -489,16 +480,15 @@ namespace Firmas
             byte[] buff = new byte[8192];
             int read;
 
-            while ((read = s.Read(buff, 0, 8192)) > 0)
+            while ((read = s.Read(buff, 0, buff.Length)) > 0)
                 ms.Write(buff, 0, read);
             X509Certificate2 cert = new X509Certificate2(pkcs12, password);
             byte[] pk = SignMsg(ms.ToArray(), cert, true);
             byte[] outc = new byte[contentEstimated];
             PdfDictionary dic2 = new PdfDictionary();
-            Array.Copy(pk, 0, outc, 0, (int)pk.Length);
+            Array.Copy(pk, 0, outc, 0, pk.Length);
             dic2.Put(PdfName.Contents, new PdfString(outc).SetHexWriting(true));
             sap.Close(dic2);
-            var base64 = System.Convert.ToBase64String(temp.GetBuffer());
             MethodUsed = "El documento se firmó sin TimeStamp";
             return temp;
         }
