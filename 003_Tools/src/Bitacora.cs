@@ -37,22 +37,22 @@ namespace Tools
 
         protected int GetErrores()
         {
-            int num = 0;
+            int errores = 0;
             try
             {
                 IEnumerable<Log> eventosF = mEventos.Where(tbl=> tbl.EsFatal);
                 if (eventosF!=null)
                 {
 
-                    num = eventosF.Count();
+                    errores = eventosF.Count();
                 }
 
             }
             catch
             {
-                num = 1;
+                errores = 1;
             }
-            return num;
+            return errores;
         }
 
         public string ErrorActual {get; set;}
@@ -103,7 +103,7 @@ namespace Tools
         {
              Log log = new Log(mensaje);
              log.EsFatal = isFatal;
-             AddEvento((ILog)log);
+             AddEvento(log);
         }
 
         public int AddEvento(string mensaje)
@@ -112,7 +112,7 @@ namespace Tools
             try
             {
                 Log log = new Log(mensaje);
-                id = AddEvento((ILog)log);
+                id = AddEvento(log);
 
             }
             catch (Exception)
@@ -129,7 +129,7 @@ namespace Tools
             try
             {
                 Log log = new Log(String.Format("Error:[{0}] Pila[{1}]", error.Message, error.StackTrace));
-                id = AddEvento((ILog)log);
+                id = AddEvento(log);
                 if(error.InnerException!=null)
                 {
                     AddEvento(error.InnerException);

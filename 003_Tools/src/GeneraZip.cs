@@ -35,7 +35,7 @@ namespace Tools
                         continue;
                     }
 
-                    File.Move(files[index].ToString(), rutaDestino + @"\" + Path.GetFileName(files[index]));
+                    File.Move(files[index], rutaDestino + @"\" + Path.GetFileName(files[index]));
 
                 }
             }
