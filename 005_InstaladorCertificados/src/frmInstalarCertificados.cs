@@ -19,8 +19,7 @@ namespace InstaladorCertificados
         private void txtInstalarCertificados_Click(object sender, EventArgs e)
         {
             Boolean mEstatus = false;
-            Certificados mAllCertificados = new Certificados();
-            mAllCertificados = Certificados.Parse(Certificados.GetCertificados());
+            Certificados mAllCertificados = Certificados.Parse(Certificados.GetCertificados());
             try
             {
                 mEstatus = RevisaCertificadosOnLine(true, "http://diariooficial.gob.mx/certificadosSAT/lista.txt", null);
@@ -54,9 +53,9 @@ namespace InstaladorCertificados
 
         }
 
-        private bool RevisaCertificadosOnLine(bool isRoot, string url, InformaDescargaCertificado infoDescargaCertificadop)
+        private bool RevisaCertificadosOnLine(bool isRoot, string url, InformaDescargaCertificado infoDescargaCertificado)
         {
-            bool mError = false;
+            bool mExito = false;
             try
             {
                 Certificados mAllCertificados = Certificados.Parse(Certificados.GetCertificados()) ?? new Certificados();
@@ -66,18 +65,17 @@ namespace InstaladorCertificados
                     url = url.Replace("lista.txt", "Root/");
                 else
                     url = url.Replace("lista.txt", "");
-                string mMensaje = string.Format("No se encontraron certificados en {0}", url);
                 AllOnlineCertificados.AddRange(mListCertificados);
-                List<string> mCertificadosFaltantes = mAllCertificados.RevisaCertificadosFaltantes(isRoot, mListCertificados, url, infoDescargaCertificadop);
+                List<string> mCertificadosFaltantes = mAllCertificados.RevisaCertificadosFaltantes(isRoot, mListCertificados, url, infoDescargaCertificado);
                 mAllCertificados.Save("Certificados\\xCertificados.xml");
-                mError = mCertificadosFaltantes.Count == 0;
+                mExito = mCertificadosFaltantes.Count == 0;
             }
             catch (Exception)
             {
-                mError = false;                
+                mExito = false;                
             }
 
-            return mError;
+            return mExito;
         }
 
         private void RegistraCertificados(Certificados mAllCertificados)
@@ -100,12 +98,10 @@ namespace InstaladorCertificados
                 {
                     foreach (Certificado cert in mListRoot)
                     {
-                        byte[] buf = null;
-                        buf = cert.ToByte();
+                        byte[] buf = cert.ToByte();
                         if (buf != null)
                         {
-                            X509Certificate cert2 = null;
-                            cert2 = new X509Certificate(buf);
+                            X509Certificate cert2 = new X509Certificate(buf);
                             X509Certificate2 c509 = new X509Certificate2(cert2);
                             rootStore.Add(c509);
                         }
@@ -117,12 +113,10 @@ namespace InstaladorCertificados
                 {
                     foreach (Certificado cert in mListCertificados)
                     {
-                        byte[] buf = null;
-                        buf = cert.ToByte();
+                        byte[] buf = cert.ToByte();
                         if (buf != null)
                         {
-                            X509Certificate cert2 = null;
-                            cert2 = new X509Certificate(buf);
+                            X509Certificate cert2 = new X509Certificate(buf);
                             X509Certificate2 c509 = new X509Certificate2(cert2);
                             certStore.Add(c509);
                         }
