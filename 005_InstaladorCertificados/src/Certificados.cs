@@ -86,7 +86,7 @@ namespace InstaladorCertificados
 
         public byte[] GetCertificadoRoot(string[] strElementosRoot)
         {
-            string auxResponsable = LimpiaResponsable(strElementosRoot[1].ToString());
+            string auxResponsable = LimpiaResponsable(strElementosRoot[1]);
 
             var tbls = from tbl in ListCertificadosLocal
                        where tbl.Responsable.ToLower() == auxResponsable.ToLower()
@@ -129,14 +129,14 @@ namespace InstaladorCertificados
                 X509CertificateParser bouncyParser = new Org.BouncyCastle.X509.X509CertificateParser();
                 X509Certificate bouncy = bouncyParser.ReadCertificate(certificado);
 
-                var ass = (from v in bouncy.SubjectDN.GetValueList().ToArray()
+                var responsables = (from v in bouncy.SubjectDN.GetValueList().ToArray()
                            where v.ToString().ToLower().Contains("responsable")
                            select v);
-                if (ass != null)
+                if (responsables != null)
                 {
-                    if (ass.Count() > 0)
+                    if (responsables.Count() > 0)
                     {
-                        return ass.ToArray()[0].ToString().Replace("Responsable", "").Replace(":", "").Trim();
+                        return responsables.ToArray()[0].ToString().Replace("Responsable", "").Replace(":", "").Trim();
                     }
                 }
                 else

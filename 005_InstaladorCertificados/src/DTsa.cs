@@ -76,7 +76,7 @@ namespace InstaladorCertificados
             }
             catch (Exception exc)
             {
-                System.Windows.Forms.MessageBox.Show(exc.Message.ToString() + "No tiene permiso para crear la Carpeta de certificados, intente ejecutando como administrador");
+                System.Windows.Forms.MessageBox.Show(exc.Message + "No tiene permiso para crear la Carpeta de certificados, intente ejecutando como administrador");
             }
 
             return exito;

@@ -69,7 +69,7 @@ namespace ServiceApp
 
         protected string LimpiaResponsable(string responsable)
         {  
-             return responsable.Trim().Replace(" ","_").Replace("ó", "o").Replace("í", "i").Replace("á", "a").Replace("é", "e").ToLower(); ;
+             return responsable.Trim().Replace(" ","_").Replace("ó", "o").Replace("í", "i").Replace("á", "a").Replace("é", "e").ToLower();
         }
 
         public byte[] ByResponsable(string responsable)
@@ -96,7 +96,7 @@ namespace ServiceApp
         public byte[] GetCertificadoRoot(string[] strElementosRoot)
         {
             IEnumerable<Certificado> rs;
-            string auxResponsable = LimpiaResponsable(strElementosRoot[1].ToString());
+            string auxResponsable = LimpiaResponsable(strElementosRoot[1]);
             rs = ListCertificadosLocal.Where(tbl => tbl.Responsable.ToLower() == auxResponsable.ToLower());
             if (rs != null)
             {
