@@ -324,7 +324,6 @@ namespace ServiceApp
                 }
                 if (mResOcspSignDocs != null)
                 {
-                    string dfs = Directory.GetCurrentDirectory();
                     using (FileStream fs = new FileStream(string.Format("{0}Ocsp{1}.res", rutaTmp + "\\", iConsecutivoRes > 0 ? iConsecutivoRes.ToString() : ""), FileMode.Create))
                     {
                         fs.Write(mResOcspSignDocs, 0, mResOcspSignDocs.Length);
@@ -735,8 +734,7 @@ namespace ServiceApp
                     {
                         foreach (Certificado aux in listCertificadorRoot)
                         {
-                            byte[] certificado = null;
-                            certificado = aux.ToByte();
+                            byte[] certificado = aux.ToByte();
                             if (certificado != null)
                             {
                                 System.Security.Cryptography.X509Certificates.X509Certificate x509Root = new System.Security.Cryptography.X509Certificates.X509Certificate(certificado);

@@ -321,8 +321,7 @@ namespace ServiceApp.Windows
         }
         protected override int ConfirmaSigFirma()
         {
-            var r = new DialogResult();
-            r = MessageBox.Show("¿Desea firmar otro documento?", "Firma", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
+            var r = MessageBox.Show("¿Desea firmar otro documento?", "Firma", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
             if (r == DialogResult.Yes)
                 return 1;
             else
