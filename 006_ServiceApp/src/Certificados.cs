@@ -115,12 +115,12 @@ namespace ServiceApp
             X509CertificateParser parser = new X509CertificateParser();
             X509Certificate obj = parser.ReadCertificate(certificado);
 
-            string[] rs = obj.IssuerDN.ToString().Split(new char[1] { ',' });
+            string[] rs = obj.IssuerDN.ToString().Split(',');
             foreach (string x in rs)
             {
                 if (x.Trim().ToUpper().Contains(propiedadEvaluar.Trim().ToUpper()))
                 {
-                    values = x.Split(new char[1] { '=' });
+                    values = x.Split('=');
                     break;
                 }
 
