@@ -252,12 +252,12 @@ namespace ServiceApp.Windows
         protected virtual void ConfiguraUI(bool iniciOperacion)
         {
             Button btnFirma, btnSalir;
-            var btnFirma0 = GetControlByName("ctrlFirma");
-            var btnSalir0 = GetControlByName("ctrlSalir");
-            if (btnFirma0 != null && btnSalir0 != null)
+            var controlFirma = GetControlByName("ctrlFirma");
+            var controlSalir = GetControlByName("ctrlSalir");
+            if (controlFirma != null && controlSalir != null)
             {
-                btnFirma = (Button)btnFirma0;
-                btnSalir = (Button)btnSalir0;
+                btnFirma = (Button)controlFirma;
+                btnSalir = (Button)controlSalir;
                 if (btnFirma.InvokeRequired)
                 {
                     DelInhabilitaBoton dI = new DelInhabilitaBoton(InhabilitaBoton);
