@@ -182,10 +182,10 @@ namespace ServiceApp.Windows
             {
                 base.GeneraBitacoraFin();
                 mWorker.Dispose();
-                ToolLblBitacoraName.Visible = true;
+                CambiaBarraEstado(() => ToolLblBitacoraName.Visible = true);
                 try
                 {
-                    ToolLblBitacoraName.ForeColor = System.Drawing.Color.Blue;
+                    CambiaBarraEstado(() => ToolLblBitacoraName.ForeColor = System.Drawing.Color.Blue);
                 }
                 catch
                 {
@@ -335,17 +335,28 @@ namespace ServiceApp.Windows
             ConfiguraUI(true);
             base.MainFirmaDocumentos();
         }
+        /// <summary>
+        /// Status-strip changes made from the worker thread go through the form's Invoke, as
+        /// ConfiguraUI does for the buttons; both labels belong to the same StatusStrip.
+        /// </summary>
+        protected virtual void CambiaBarraEstado(MethodInvoker cambio)
+        {
+            if (ToolPgbMensaje.Owner.InvokeRequired)
+                ((Form)GetControlByName("frmMain")).Invoke(cambio);
+            else
+                cambio();
+        }
         protected override void ShowNameBitacora()
         {
-            ToolLblBitacoraName.Text = "Bitácora de "+System.IO.Path.GetFileName(FileOutPut);
+            CambiaBarraEstado(() => ToolLblBitacoraName.Text = "Bitácora de "+System.IO.Path.GetFileName(FileOutPut));
         }
         protected override void ShowInfoFirmaActual(CDocsSign documento)
         {
-            ToolPgbMensaje.Text = string.Format("Firmando {0} ...",documento.Nombre);
+            CambiaBarraEstado(() => ToolPgbMensaje.Text = string.Format("Firmando {0} ...",documento.Nombre));
         }
         protected override void ShowInfoActual(string mensaje)
         {
-            ToolPgbMensaje.Text = mensaje;
+            CambiaBarraEstado(() => ToolPgbMensaje.Text = mensaje);
         }
         protected override void ShowError(string mensaje)
         {
